@@ -306,7 +306,7 @@ namespace domain.theme {
                 config.CachingProvider = new RazorEngine.Templating.DefaultCachingProvider(t => {
                 });
                 if (setNameSpaces) {
-                    config.BaseTemplateType = typeof (RazorEngine.Templating.HtmlTemplateBase<>);
+                    config.BaseTemplateType = typeof (domain.theme.HtmlTemplateBase<>);
                     config.Namespaces.Add("System.Web");
                     config.Namespaces.Add("System.Web.Mvc");
                     config.Namespaces.Add("System.Web.Mvc.Ajax");
