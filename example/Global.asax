@@ -1,0 +1,1 @@
+<%@ Application Inherits="example.MvcApplication" Language="C#" %>
