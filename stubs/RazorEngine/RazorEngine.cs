@@ -92,8 +92,7 @@ namespace RazorEngine.Compilation.ReferenceResolver
             return AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => !a.IsDynamic && a.Location.Length > 0)
                 .Select(CompilerReference.From)
-                .Concat(includeAssemblies ?? Enumerable.Empty<CompilerReference>())
-                .GroupBy(r => r.GetFile()).Select(g => g.First());
+                .Concat(includeAssemblies ?? Enumerable.Empty<CompilerReference>());
         }
     }
 }
