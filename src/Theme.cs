@@ -163,7 +163,7 @@ namespace domain.theme {
                     }
                 }
             }
-            return System.Web.HttpUtility.HtmlDecode(document.DocumentNode.OuterHtml);
+            return document.DocumentNode.OuterHtml;
         }
         private static ResultLayout GetLayoutFromService(System.String theme = "", System.String layout = "empty", System.Collections.Generic.Dictionary<string, dynamic> viewBag = null, System.Collections.Generic.List<System.String> filesJs = null, System.Collections.Generic.List<System.String> filesCss = null) {
             try {
@@ -189,7 +189,7 @@ namespace domain.theme {
                 string token = "";
                 html = html.Replace("{{UrlTheme}}", string.Format("{0}", resource.UrlTheme));
                 foreach (string sessionKey in controllerContext.HttpContext.Session) {
-                    html = html.Replace(string.Format("@Session[\"{0}\"]", sessionKey), string.Format("{0}", controllerContext.HttpContext.Session[sessionKey]));
+                    html = html.Replace(string.Format("@Session[\"{0}\"]", sessionKey), System.Web.HttpUtility.HtmlEncode(string.Format("{0}", controllerContext.HttpContext.Session[sessionKey])).Replace("@", "@@"));
                     if (sessionKey == "SESSION_ID") {
                         token = "?token=" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(controllerContext.HttpContext.Session[sessionKey].ToString()));
                     }
@@ -218,12 +218,12 @@ namespace domain.theme {
                         if (depFilesCss.ContainsKey(action)) filesCss.AddRange(depFilesCss[action] as System.Collections.Generic.List<string>);
                     }
                 }
-                html = System.Web.HttpUtility.HtmlDecode(document.DocumentNode.OuterHtml);
+                html = document.DocumentNode.OuterHtml;
                 html = SetResourcesExternal(html, filesJs, filesCss);
                 ResultLayout result = new ResultLayout() {Html = html, Code = (int)resource.Code, DetailError = (string)resource.Details, UrlTheme = (string)resource.UrlTheme, UrlCss = (string)resource.UrlCss, UrlJs = (string)resource.UrlJs};
                 return result;
             } catch (System.Exception ex) {
-                return new ResultLayout() {Html = ex.Message, Code = 400, DetailError = ex.StackTrace};
+                throw new System.Exception(ex.Message, ex);
             }
         }
         private static ResultView GetViewFromService(System.String view = "") {
@@ -236,7 +236,7 @@ namespace domain.theme {
                 string html = (string)resource.Html;
                 html = html.Replace("{{UrlView}}", string.Format("{0}", resource.UrlView));
                 foreach (string key in controllerContext.HttpContext.Session) {
-                    html = html.Replace(string.Format("@Session[\"{0}\"]", key), string.Format("{0}", controllerContext.HttpContext.Session[key]));
+                    html = html.Replace(string.Format("@Session[\"{0}\"]", key), System.Web.HttpUtility.HtmlEncode(string.Format("{0}", controllerContext.HttpContext.Session[key])).Replace("@", "@@"));
                 }
                 System.Collections.Generic.List<string> js = new System.Collections.Generic.List<string>();
                 foreach (dynamic file in resource.Js) {
@@ -249,7 +249,7 @@ namespace domain.theme {
                 ResultView result = new ResultView() {Html = html, Js = js, Css = css, DetailError = (string)resource.Details, Code = (int)resource.Code};
                 return result;
             } catch (System.Exception ex) {
-                return new ResultView() {Html = ex.Message, DetailError = ex.StackTrace, Code = 400};
+                throw new System.Exception(ex.Message, ex);
             }
         }
         public static System.String GetHtmlFromView(dynamic viewData = null, dynamic model = null) {
@@ -257,7 +257,7 @@ namespace domain.theme {
                 string html = Theme.GetViewToString(viewData, model);
                 System.Web.Mvc.ControllerContext controllerContext = GetControllerContext();
                 foreach (string key in controllerContext.HttpContext.Session) {
-                    html = html.Replace(string.Format("@Session[\"{0}\"]", key), string.Format("{0}", controllerContext.HttpContext.Session[key]));
+                    html = html.Replace(string.Format("@Session[\"{0}\"]", key), System.Web.HttpUtility.HtmlEncode(string.Format("{0}", controllerContext.HttpContext.Session[key])));
                 }
                 return html;
             } catch (System.Exception ex) {
@@ -268,7 +268,7 @@ namespace domain.theme {
             dynamic viewBag = Theme.GetViewBag(viewData);
             ResultLayout layoutResult = GetLayoutFromService(theme, layout, viewBag, filesJs, filesCss);
             string viewHtml = Theme.GetHtmlFromView(viewBag, model);
-            return Theme.ConvertHtmlLayout(viewHtml, layoutResult.Html, viewBag);
+            return Theme.ConvertHtmlLayout(viewHtml.Replace("@", "@@"), layoutResult.Html, viewBag);
         }
         public static System.String GetLayoutTemplate(dynamic viewData = null, System.String theme = "", System.String layout = "empty", System.Collections.Generic.List<System.String> filesJs = null, System.Collections.Generic.List<System.String> filesCss = null) {
             System.Collections.Generic.Dictionary<string, dynamic> viewBag = (System.Collections.Generic.Dictionary<string, dynamic>)Theme.GetViewBag(viewData);
@@ -320,13 +320,13 @@ namespace domain.theme {
                 RazorEngine.Engine.Razor = service;
                 string layoutTemplate = htmlLayout;
                 string viewTemplate = "@{Layout = \"_layout\";}" + htmlView;
-                RazorEngine.Engine.Razor.AddTemplate("_layout", layoutTemplate);
-                RazorEngine.Engine.Razor.AddTemplate("index", viewTemplate);
-                RazorEngine.Engine.Razor.Compile("index", null);
-                string result = RazorEngine.Engine.Razor.Run("index", null, setModel, new DynamicViewBag(viewBag));
+                service.AddTemplate("_layout", layoutTemplate);
+                service.AddTemplate("index", viewTemplate);
+                service.Compile("index", null);
+                string result = service.Run("index", null, setModel, new DynamicViewBag(viewBag));
                 return result;
             } catch (System.Exception ex) {
-                return ex.Message;
+                throw new System.Exception(ex.Message, ex);
             }
         }
     }

@@ -14,7 +14,7 @@ namespace tests
     public class ExampleFixture : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8480") };
+        public readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri("http://127.0.0.1:8480") };
         private readonly Process run;
 
         public ExampleFixture()

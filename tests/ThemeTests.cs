@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Text;
 using Xunit;
 
@@ -20,12 +22,13 @@ namespace tests
             Assert.Contains("<title>Example</title>", html);
             Assert.Contains("<div id=\"top-layout\"><p id=\"view\">Example: the model</p>", html);
             Assert.Contains("<link href=\"" + Service + "/css\" type=\"text/css\" rel=\"stylesheet\">", html);
+            Assert.Contains("<p id=\"view\">Example: Ask @support</p>", example.Get("/?model=Ask%20@support"));
         }
 
         [Fact]
         public void GetHtmlFromView_renders_the_route_view_with_session_placeholders_replaced()
         {
-            Assert.Equal("<p id=\"view\">the model for user-1</p>", example.Get("/Home/Html").Trim());
+            Assert.Equal("<p id=\"view\">the model for user-1 (Ann &lt;ann@example.com&gt;)</p>", example.Get("/Home/Html").Trim());
         }
 
         [Fact]
@@ -40,7 +43,7 @@ namespace tests
         public void GetLayoutTemplateWithView_puts_the_service_view_and_its_files_in_the_layout()
         {
             string html = example.Get("/Home/WithView?view=card");
-            Assert.Contains("<div id=\"top-layout\"><div id=\"card\"><img src=\"" + Service + "/card.png\" alt=\"card\"> card for user-1</div>", html);
+            Assert.Contains("<div id=\"top-layout\"><div id=\"card\"><img src=\"" + Service + "/card.png\" alt=\"card\"> card for user-1 (Ann &lt;ann@example.com&gt;)</div>", html);
             Assert.Contains("<script type=\"text/javascript\" src=\"" + Service + "/card.js\"></script>", html);
             Assert.Contains("<link href=\"" + Service + "/card.css\" type=\"text/css\" rel=\"stylesheet\">", html);
         }
@@ -49,6 +52,12 @@ namespace tests
         public void ConvertHtmlLayout_merges_view_and_sections_into_the_layout()
         {
             Assert.Equal("<main><p id=\"view\">merged</p></main><aside><i>side</i></aside>", example.Get("/Home/Merge"));
+            var pages = Enumerable.Range(0, 8).Select(i => example.Client.GetStringAsync(i % 2 == 0 ? "/Home/Merge" : "/Home/Layout")).ToArray();
+            for (int i = 0; i < pages.Length; i += 2)
+            {
+                Assert.Equal("<main><p id=\"view\">merged</p></main><aside><i>side</i></aside>", pages[i].Result);
+                Assert.Contains("<title>Example</title>", pages[i + 1].Result);
+            }
         }
 
         [Fact]
@@ -57,7 +66,7 @@ namespace tests
             string html = example.Get("/Home/Layout?theme=blue&layout=page");
             Assert.Contains("<aside><p id=\"aside\">aside view</p>", html);
             Assert.Contains("<nav><a href=\"/\">Home</a> <a href='/Home/Html'>Html</a></nav>", html);
-            Assert.Contains("<img src=\"" + Service + "/blue/logo.png\" alt=\"blue\"> user user-1", html);
+            Assert.Contains("<img src=\"" + Service + "/blue/logo.png\" alt=\"blue\"> user user-1 (Ann &lt;ann@example.com&gt;)</header>", html);
         }
 
         [Fact]
@@ -100,12 +109,15 @@ namespace tests
         }
 
         [Fact]
-        public void A_theme_layout_or_view_the_service_does_not_have_shows_the_error()
+        public void A_theme_layout_or_view_the_service_does_not_have_or_a_failing_template_is_an_error()
         {
-            const string error = "The remote server returned an error: (404) Not Found.";
-            Assert.Equal(error, example.Get("/?theme=red"));
-            Assert.Equal(error, example.Get("/Home/Layout?theme=blue&layout=nope"));
-            Assert.Contains("<div id=\"top-layout\">" + error + "</div>", example.Get("/Home/WithView?view=nope"));
+            foreach (string path in new[] { "/?theme=red", "/Home/Layout?theme=blue&layout=nope", "/Home/WithView?view=nope" })
+            {
+                var response = example.Client.GetAsync(path).Result;
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Contains("The remote server returned an error: (404) Not Found.", response.Content.ReadAsStringAsync().Result);
+            }
+            Assert.Equal(HttpStatusCode.InternalServerError, example.Client.GetAsync("/Home/Layout?theme=blue&layout=bare").Result.StatusCode);
         }
     }
 }

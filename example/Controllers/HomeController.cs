@@ -10,15 +10,16 @@ namespace example.Controllers
         protected override void OnActionExecuting(ActionExecutingContext filterContext)
         {
             Session["SESSION_ID"] = "user-1";
+            Session["SESSION_NAME"] = "Ann <ann@example.com>";
             ViewBag.Title = "Example";
             ViewBag.Note = "<b>note</b>";
             ViewBag.DepFilesJs = new Dictionary<string, object> { { "index", new List<string> { "@https://cdn.example.com/index.js" } }, { "layout", new List<string> { "@https://cdn.example.com/layout.js" } } };
             ViewBag.DepFilesCss = new Dictionary<string, object> { { "index", new List<string> { "@https://cdn.example.com/index.css" } }, { "layout", new List<string> { "@https://cdn.example.com/layout.css" } } };
         }
 
-        public ActionResult Index(string theme = "", string layout = "empty")
+        public ActionResult Index(string theme = "", string layout = "empty", string model = "the model")
         {
-            return Content(Theme.GetViewLayoutTemplate(ViewData, "the model", theme, layout,
+            return Content(Theme.GetViewLayoutTemplate(ViewData, model, theme, layout,
                 new List<string> { "~/Content/site.js", "@https://cdn.example.com/lib.js" },
                 new List<string> { "~/Content/site.css", "@https://cdn.example.com/lib.css" }));
         }
