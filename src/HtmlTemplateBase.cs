@@ -120,8 +120,7 @@ namespace domain.theme
 
             var view = GetView(routeData, controllerContext);
             // If building the context against the template's current writer throws, it retries
-            // with a throwaway writer; that writer is disposed on return, so writes through that
-            // context's writer are not kept.
+            // with a writer of its own, left open for writes through that context.
             try
             {
                 var viewContext = new ViewContext(controllerContext, view, ViewData, TempData, CurrentWriter);
@@ -130,11 +129,9 @@ namespace domain.theme
             }
             catch
             {
-                using (var stringWriter = new System.IO.StringWriter())
-                {
-                    var viewContextTwo = new ViewContext(controllerContext, view, ViewData, TempData, stringWriter);
-                    return viewContextTwo;
-                }
+                var stringWriter = new System.IO.StringWriter();
+                var viewContextTwo = new ViewContext(controllerContext, view, ViewData, TempData, stringWriter);
+                return viewContextTwo;
             }
         }
 
@@ -153,10 +150,9 @@ namespace domain.theme
             var viewResult = ViewEngines.Engines.FindPartialView(controllerContext, action);
             if (viewResult != null && viewResult.View != null) return viewResult.View;
 
-            // A non-null result can still carry a null View when nothing matched, so callers may
-            // receive null here.
+            // A non-null result can still carry a null View when nothing matched.
             viewResult = ViewEngines.Engines.FindView(controllerContext, action, null);
-            if (viewResult == null)
+            if (viewResult == null || viewResult.View == null)
             {
                 throw new Exception("No PartialView assigned in route");
             }

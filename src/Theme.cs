@@ -54,7 +54,7 @@ namespace domain.theme {
                 return viewEngineResult.View;
             } else {
                 viewEngineResult = System.Web.Mvc.ViewEngines.Engines.FindView(controllerContext, actionName, null);
-                if (viewEngineResult == null) {
+                if (viewEngineResult == null || viewEngineResult.View == null) {
                     throw new System.Exception("No PartialView assigned in route");
                 }
                 return viewEngineResult.View;
@@ -97,11 +97,12 @@ namespace domain.theme {
         private static dynamic GetResourceFromService(System.String path, System.String domainReferer) {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             try {
-                System.Net.WebClient webClient = new System.Net.WebClient();
-                webClient.Headers.Add("Referer", domainReferer);
-                string json = webClient.DownloadString(path);
-                dynamic result = Newtonsoft.Json.JsonConvert.DeserializeObject(json);
-                return result;
+                using (System.Net.WebClient webClient = new System.Net.WebClient()) {
+                    webClient.Headers.Add("Referer", domainReferer);
+                    string json = webClient.DownloadString(path);
+                    dynamic result = Newtonsoft.Json.JsonConvert.DeserializeObject(json);
+                    return result;
+                }
             } catch (System.Exception ex) {
                 throw new System.Exception(ex.Message);
             }
