@@ -114,11 +114,9 @@ namespace domain.theme
         {
             if (System.Web.HttpContext.Current == null) throw new NotImplementedException();
 
-            var routeData = _requestContext;
+            var controllerContext = GetControllerContext(_requestContext);
 
-            var controllerContext = ControllerContext(routeData);
-
-            var view = GetView(routeData, controllerContext);
+            var view = GetView(_requestContext, controllerContext);
             // If building the context against the template's current writer throws, it retries
             // with a writer of its own, left open for writes through that context.
             try
@@ -130,8 +128,8 @@ namespace domain.theme
             catch
             {
                 var stringWriter = new System.IO.StringWriter();
-                var viewContextTwo = new ViewContext(controllerContext, view, ViewData, TempData, stringWriter);
-                return viewContextTwo;
+                var fallbackContext = new ViewContext(controllerContext, view, ViewData, TempData, stringWriter);
+                return fallbackContext;
             }
         }
 
@@ -170,7 +168,7 @@ namespace domain.theme
         }
 
         const string emptyController = "EmptyController";
-        private ControllerContext ControllerContext(RequestContext requestContext)
+        private ControllerContext GetControllerContext(RequestContext requestContext)
         {
             ControllerBase controller;
             // A missing controller value, or one already replaced by the fallback, uses the empty
