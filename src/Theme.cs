@@ -32,8 +32,7 @@ namespace domain.theme {
                 System.Web.Mvc.IController controller = System.Web.Mvc.ControllerBuilder.Current.GetControllerFactory().CreateController(requestContext, controllerName);
                 controllerBase = controller as System.Web.Mvc.ControllerBase;
             } else {
-                Theme.EmptyController emptyController = new Theme.EmptyController();
-                controllerBase = emptyController;
+                controllerBase = new Theme.EmptyController();
                 requestContext.RouteData.Values["controller"] = emptyControllerName;
             }
             return controllerBase;
@@ -75,21 +74,21 @@ namespace domain.theme {
             }
             using (System.IO.StringWriter stringWriter = new System.IO.StringWriter()) {
                 try {
-                    using (System.Web.UI.HtmlTextWriter htmlTextWriter = new System.Web.UI.HtmlTextWriter((System.IO.TextWriter)stringWriter)) {
-                        System.Web.Mvc.ViewContext viewContext = new System.Web.Mvc.ViewContext(controllerContext, view, viewDataDictionary, tempDataDictionary, (System.IO.TextWriter)htmlTextWriter);
+                    using (System.Web.UI.HtmlTextWriter htmlTextWriter = new System.Web.UI.HtmlTextWriter(stringWriter)) {
+                        System.Web.Mvc.ViewContext viewContext = new System.Web.Mvc.ViewContext(controllerContext, view, viewDataDictionary, tempDataDictionary, htmlTextWriter);
                         return viewContext;
                     }
                 } catch {
-                    System.Web.Mvc.ViewContext fallbackContext = new System.Web.Mvc.ViewContext(controllerContext, view, viewDataDictionary, tempDataDictionary, (System.IO.TextWriter)stringWriter);
+                    System.Web.Mvc.ViewContext fallbackContext = new System.Web.Mvc.ViewContext(controllerContext, view, viewDataDictionary, tempDataDictionary, stringWriter);
                     return fallbackContext;
                 }
             }
         }
         private static System.String GetViewToString(dynamic viewData = null, dynamic model = null) {
             using (System.IO.StringWriter stringWriter = new System.IO.StringWriter()) {
-                using (System.Web.UI.HtmlTextWriter htmlTextWriter = new System.Web.UI.HtmlTextWriter((System.IO.TextWriter)stringWriter)) {
+                using (System.Web.UI.HtmlTextWriter htmlTextWriter = new System.Web.UI.HtmlTextWriter(stringWriter)) {
                     System.Web.Mvc.ViewContext viewContext = GetViewContext(viewData, model);
-                    viewContext.View.Render(viewContext, (System.IO.TextWriter)htmlTextWriter);
+                    viewContext.View.Render(viewContext, htmlTextWriter);
                     return stringWriter.GetStringBuilder().ToString();
                 }
             }
@@ -127,7 +126,7 @@ namespace domain.theme {
                     string cssPath = fileCss.Replace("@", "");
                     string href = "";
                     if (fileCss.Contains("@")) {
-                        href = string.Format("{0}", cssPath);
+                        href = cssPath;
                     } else {
                         string urlPath = global.helper.Utils.GetUrlPath(System.Web.HttpContext.Current.Server.MapPath(cssPath));
                         System.IO.FileInfo fileInfo = new System.IO.FileInfo(System.Web.HttpContext.Current.Server.MapPath(cssPath));
@@ -150,7 +149,7 @@ namespace domain.theme {
                     string src = "";
                     string jsPath = fileJs.Replace("@", "");
                     if (fileJs.Contains("@")) {
-                        src = string.Format("{0}", jsPath);
+                        src = jsPath;
                     } else {
                         string urlPath = global.helper.Utils.GetUrlPath(System.Web.HttpContext.Current.Server.MapPath(jsPath));
                         System.IO.FileInfo fileInfo = new System.IO.FileInfo(System.Web.HttpContext.Current.Server.MapPath(jsPath));
@@ -289,8 +288,8 @@ namespace domain.theme {
             }
             public IEnumerable<RazorEngine.Compilation.ReferenceResolver.CompilerReference> GetReferences(TypeContext context, IEnumerable<RazorEngine.Compilation.ReferenceResolver.CompilerReference> includeAssemblies) {
                 var loadedAssemblies = new UseCurrentAssembliesReferenceResolver().GetReferences(context, includeAssemblies).Select(a => a.GetFile()).ToArray();
-                foreach (var assemblies in loadedAssemblies) {
-                    yield return RazorEngine.Compilation.ReferenceResolver.CompilerReference.From(assemblies);
+                foreach (var assembly in loadedAssemblies) {
+                    yield return RazorEngine.Compilation.ReferenceResolver.CompilerReference.From(assembly);
                 }
                 yield return RazorEngine.Compilation.ReferenceResolver.CompilerReference.From(typeof (domain.theme.Theme.MyIReferenceResolver).Assembly);
             }
@@ -319,9 +318,8 @@ namespace domain.theme {
                 config.Debug = false;
                 RazorEngine.Templating.IRazorEngineService service = RazorEngine.Templating.RazorEngineService.Create(config);
                 RazorEngine.Engine.Razor = service;
-                string layoutTemplate = htmlLayout;
                 string viewTemplate = "@{Layout = \"_layout\";}" + htmlView;
-                service.AddTemplate("_layout", layoutTemplate);
+                service.AddTemplate("_layout", htmlLayout);
                 service.AddTemplate("index", viewTemplate);
                 service.Compile("index", null);
                 string result = service.Run("index", null, setModel, new DynamicViewBag(viewBag));
